@@ -1,0 +1,11 @@
+namespace Brilavo.AlmeZo
+{
+
+public enum CompressionMethod
+   {
+      None,
+      GZip,
+      BZip2
+   }
+   
+}
