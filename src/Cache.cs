@@ -125,6 +125,7 @@ namespace Brilavo.AlmeZo
 
          XmlTextReader indexFileReader = new XmlTextReader(m_indexFile);
          indexFileReader.DtdProcessing = DtdProcessing.Prohibit;
+         indexFileReader.WhitespaceHandling = WhitespaceHandling.None;
 
          while (indexFileReader.Read())
          {
@@ -152,8 +153,7 @@ namespace Brilavo.AlmeZo
          CacheEntry entry = new CacheEntry();
 
          while (indexFileReader.Read() 
-               && (indexFileReader.NodeType == XmlNodeType.Element
-               || indexFileReader.NodeType == XmlNodeType.EndElement))
+               && indexFileReader.NodeType == XmlNodeType.Element)
          {
             switch (String.Intern(indexFileReader.LocalName))
             {

@@ -38,8 +38,7 @@ namespace Brilavo.AlmeZo.Tests
       public void Dispose()
       {
          // A Cache writes its index when it is finalized: let that happen before the folder goes.
-         GC.Collect();
-         GC.WaitForPendingFinalizers();
+         Collect();
          if (Directory.Exists(m_dir))
             Directory.Delete(m_dir, true);
       }
@@ -72,6 +71,22 @@ namespace Brilavo.AlmeZo.Tests
          return Directory.GetFiles(m_dir, "*.dat").Length;
       }
 
+      // Lets go of the Caches that a helper built, whose data files stay locked while they live.
+      private static void Collect()
+      {
+         GC.Collect();
+         GC.WaitForPendingFinalizers();
+      }
+
+      private void StoreItems(byte[] text)
+      {
+         Cache cache = new Cache(IndexFile);
+         cache.Add("None", text, DateTime.Now.AddHours(1), CompressionMethod.None);
+         cache.Add("soon", text, DateTime.Now.AddMilliseconds(500), CompressionMethod.None);
+         cache.Add("GZip", text, DateTime.Now.AddHours(1), CompressionMethod.GZip);
+         cache.Add("BZip2", text, DateTime.Now.AddHours(1), CompressionMethod.BZip2);
+      }
+
       #endregion
 
       // Tests --
@@ -94,6 +109,34 @@ namespace Brilavo.AlmeZo.Tests
          Assert.Equal(Bytes("plain"), cache.Get("plain"));
          Assert.Equal(Bytes("23456"), cache.Get("slice"));
          Assert.Equal(5, cache.CachedItems);
+      }
+
+      [Fact]
+      public void ANewCacheOnTheIndexFindsTheLiveEntries()
+      {
+         byte[] text = Bytes(new String('y', 3000));
+         StoreItems(text);
+         Collect();
+
+         Thread.Sleep(800);
+         Cache cache = new Cache(IndexFile);
+
+         Assert.Equal(3, cache.CachedItems);
+         Assert.False(cache.Contains("soon"));
+         foreach (CompressionMethod method in Enum.GetValues(typeof(CompressionMethod)))
+            Assert.Equal(text, cache.Get(method.ToString()));
+      }
+
+      [Fact]
+      public void FlushWritesTheIndex()
+      {
+         Cache cache = new Cache(IndexFile);
+         cache.Add("a", Bytes("first"), DateTime.Now.AddHours(1));
+         File.Delete(IndexFile);
+
+         cache.Flush();
+
+         Assert.Contains("<key>a</key>", File.ReadAllText(IndexFile));
       }
 
       [Fact]
