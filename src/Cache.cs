@@ -278,7 +278,7 @@ namespace Brilavo.AlmeZo
             outputBZip2Stream.Write(data, offset, length);
             outputBZip2Stream.Close();
 
-            outputData = outputMemoryStream.GetBuffer();
+            outputData = outputMemoryStream.ToArray();
             outputOffset = 0;
             outputLength = outputData.Length;
          }
@@ -289,7 +289,7 @@ namespace Brilavo.AlmeZo
             outputGZipStream.Write(data, offset, length);
                outputGZipStream.Close();
 
-            outputData = outputMemoryStream.GetBuffer();
+            outputData = outputMemoryStream.ToArray();
             outputOffset = 0;
             outputLength = outputData.Length;
          }

@@ -193,6 +193,21 @@ namespace Brilavo.AlmeZo.Tests
       }
 
       [Fact]
+      public void CompressedItemsTakeOnlyTheirCompressedSize()
+      {
+         Cache gzipCache = new Cache(Path.Combine(m_dir, "gzip", "index.xml"));
+         gzipCache.CacheFileSize = 1048576;
+         gzipCache.Add("k", RandomBytes(600000), DateTime.Now.AddHours(1), CompressionMethod.GZip);
+         Assert.Equal(RandomBytes(600000), gzipCache.Get("k"));
+
+         Cache bzip2Cache = new Cache(Path.Combine(m_dir, "bzip2", "index.xml"));
+         bzip2Cache.CacheFileSize = 1048576;
+         bzip2Cache.Add("a", RandomBytes(532480), DateTime.Now.AddHours(1), CompressionMethod.BZip2);
+         bzip2Cache.Add("b", RandomBytes(102400), DateTime.Now.AddHours(1));
+         Assert.Equal(1, bzip2Cache.CacheFiles);
+      }
+
+      [Fact]
       public void AddRefusesANullKeyAndSkipsAPastExpiry()
       {
          Cache cache = new Cache(IndexFile);
