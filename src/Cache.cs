@@ -294,8 +294,7 @@ namespace Brilavo.AlmeZo
             outputLength = outputData.Length;
          }
 
-         if (this.Contains(key))
-            Remove(key);
+         Remove(key);
 
          CacheEntry entry = new CacheEntry();
          entry.Key = key;

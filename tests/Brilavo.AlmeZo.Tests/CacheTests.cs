@@ -155,6 +155,19 @@ namespace Brilavo.AlmeZo.Tests
       }
 
       [Fact]
+      public void AddingAnExpiredKeyAgainReplacesIt()
+      {
+         Cache cache = new Cache(IndexFile);
+         cache.Add("k", Bytes("old"), DateTime.Now.AddMilliseconds(300));
+         Thread.Sleep(600);
+
+         cache.Add("k", Bytes("new"), DateTime.Now.AddHours(1));
+
+         Assert.Equal(Bytes("new"), cache.Get("k"));
+         Assert.Equal(1, cache.CachedItems);
+      }
+
+      [Fact]
       public void RemoveCompactsTheFileAndDeletesAnEmptyOne()
       {
          Cache cache = new Cache(IndexFile);
