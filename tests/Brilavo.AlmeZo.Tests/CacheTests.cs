@@ -143,10 +143,10 @@ namespace Brilavo.AlmeZo.Tests
       public void MissingAndExpiredKeysAreNotFound()
       {
          Cache cache = new Cache(IndexFile);
-         cache.Add("soon", Bytes("soon"), DateTime.Now.AddMilliseconds(300));
+         cache.Add("soon", Bytes("soon"), DateTime.Now.AddSeconds(1));
          Assert.True(cache.Contains("soon"));
 
-         Thread.Sleep(600);
+         Thread.Sleep(1500);
 
          Assert.False(cache.Contains("missing"));
          Assert.Null(cache.Get("missing"));
