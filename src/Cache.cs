@@ -47,9 +47,10 @@ namespace Brilavo.AlmeZo
          m_cacheFiles = new ArrayList();
          m_cacheEntries = new ArrayList();
 
-         if (!Directory.Exists(m_cacheDir))
+         if (m_cacheDir != String.Empty && !Directory.Exists(m_cacheDir))
             Directory.CreateDirectory(m_cacheDir);
-         if (!Directory.Exists(Path.GetDirectoryName(m_indexFile)))
+         if (Path.GetDirectoryName(m_indexFile) != String.Empty
+            && !Directory.Exists(Path.GetDirectoryName(m_indexFile)))
             Directory.CreateDirectory(Path.GetDirectoryName(m_indexFile));
 
          LoadIndexFile();

@@ -125,7 +125,7 @@ namespace Brilavo.AlmeZo
             BZip2InputStream BZip2UncompressedStream = new BZip2InputStream(MemoryCompressedStream);
 
             byte[] UncompressedData = new byte[m_realLength];
-            BZip2UncompressedStream.Read(UncompressedData, 0, UncompressedData.Length);
+            BZip2UncompressedStream.ReadExactly(UncompressedData, 0, UncompressedData.Length);
 
             BZip2UncompressedStream.Close();
             MemoryCompressedStream.Close();
@@ -139,7 +139,7 @@ namespace Brilavo.AlmeZo
             GZipInputStream GZipUncompressedStream = new GZipInputStream(MemoryCompressedStream);
 
             byte[] UncompressedData = new byte[m_realLength];
-            GZipUncompressedStream.Read(UncompressedData, 0, UncompressedData.Length);
+            GZipUncompressedStream.ReadExactly(UncompressedData, 0, UncompressedData.Length);
 
             GZipUncompressedStream.Close();
             MemoryCompressedStream.Close();

@@ -122,6 +122,10 @@ namespace Brilavo.AlmeZo
       {
          FileRegion region = reg;
 
+         // An empty item still takes a byte, so that its region lies apart from the others.
+         if (region.Length == 0)
+            region.Length = 1;
+
          bool restart = true;
 
          while (restart)
@@ -230,6 +234,8 @@ namespace Brilavo.AlmeZo
             {
                m_regions.Remove(region);
             }
+
+            m_regions.Sort();
 
             int currentPos = 0;
             foreach (FileRegion region in m_regions)

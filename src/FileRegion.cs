@@ -5,7 +5,7 @@ namespace Brilavo.AlmeZo
 
    #region FileRegionClass
 
-   internal class FileRegion
+   internal class FileRegion : System.IComparable
    {
       // Class Members --
 
@@ -72,6 +72,18 @@ namespace Brilavo.AlmeZo
       {
          get { return m_entry; }
          set { m_entry = value; }
+      }
+
+      #endregion
+
+      // Methods --
+
+      #region Methods
+
+      // Orders regions by their offset in the cache file.
+      public int CompareTo(object obj)
+      {
+         return m_offset.CompareTo(((FileRegion)obj).Start);
       }
 
       #endregion

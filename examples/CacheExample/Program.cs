@@ -1,7 +1,6 @@
 #region ValtevanLibraryNamespaceImports
 
    using System;
-   using System.IO;
    using System.Text;
    using Brilavo.AlmeZo;
 
@@ -27,7 +26,7 @@ namespace Brilavo.AlmeZo.Examples
             return 1;
          }
 
-         Cache cache = new Cache(Path.GetFullPath(args[0]));
+         Cache cache = new Cache(args[0]);
          Console.WriteLine("Cached items: {0}", cache.CachedItems);
 
          byte[] earlier = cache.Get("note");

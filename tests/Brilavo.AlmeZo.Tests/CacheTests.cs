@@ -4,6 +4,7 @@
    using System.IO;
    using System.Text;
    using System.Threading;
+   using System.Xml;
    using Brilavo.AlmeZo;
    using Xunit;
 
@@ -87,6 +88,14 @@ namespace Brilavo.AlmeZo.Tests
          cache.Add("BZip2", text, DateTime.Now.AddHours(1), CompressionMethod.BZip2);
       }
 
+      // Stores each text under its first letter.
+      private void StoreTexts(params string[] texts)
+      {
+         Cache cache = new Cache(IndexFile);
+         foreach (string text in texts)
+            cache.Add(text.Substring(0, 1), Bytes(text), DateTime.Now.AddHours(1));
+      }
+
       #endregion
 
       // Tests --
@@ -103,12 +112,14 @@ namespace Brilavo.AlmeZo.Tests
             cache.Add(method.ToString(), text, DateTime.Now.AddHours(1), method);
          cache.Add("plain", Bytes("plain"), DateTime.Now.AddHours(1));
          cache.Add("slice", Bytes("0123456789"), 2, 5, DateTime.Now.AddHours(1), CompressionMethod.None);
+         cache.Add("empty", new byte[0], DateTime.Now.AddHours(1));
 
          foreach (CompressionMethod method in Enum.GetValues(typeof(CompressionMethod)))
             Assert.Equal(text, cache.Get(method.ToString()));
          Assert.Equal(Bytes("plain"), cache.Get("plain"));
          Assert.Equal(Bytes("23456"), cache.Get("slice"));
-         Assert.Equal(5, cache.CachedItems);
+         Assert.Empty(cache.Get("empty"));
+         Assert.Equal(6, cache.CachedItems);
       }
 
       [Fact]
@@ -125,6 +136,25 @@ namespace Brilavo.AlmeZo.Tests
          Assert.False(cache.Contains("soon"));
          foreach (CompressionMethod method in Enum.GetValues(typeof(CompressionMethod)))
             Assert.Equal(text, cache.Get(method.ToString()));
+      }
+
+      [Fact]
+      public void ACacheOpensOnAnIndexFileNameWithNoFolder()
+      {
+         string currentDirectory = Directory.GetCurrentDirectory();
+         Directory.CreateDirectory(m_dir);
+         Directory.SetCurrentDirectory(m_dir);
+         try
+         {
+            Cache cache = new Cache("index.xml");
+            cache.Add("a", Bytes("first"), DateTime.Now.AddHours(1));
+            Assert.Equal(Bytes("first"), cache.Get("a"));
+            cache.Delete();
+         }
+         finally
+         {
+            Directory.SetCurrentDirectory(currentDirectory);
+         }
       }
 
       [Fact]
@@ -188,6 +218,25 @@ namespace Brilavo.AlmeZo.Tests
          Assert.Equal(0, cache.CachedItems);
          Assert.Equal(0, cache.CacheFiles);
          Assert.Equal(0, DataFileCount());
+      }
+
+      [Fact]
+      public void RemoveCompactsEntriesThatTheIndexListsOutOfOrder()
+      {
+         StoreTexts("aa", "bbbbb", "ccccc");
+         Collect();
+
+         XmlDocument index = new XmlDocument();
+         index.Load(IndexFile);
+         XmlNode root = index.DocumentElement;
+         root.InsertBefore(root.LastChild, root.SelectSingleNode("entry[key='b']"));
+         index.Save(IndexFile);
+
+         Cache cache = new Cache(IndexFile);
+         cache.Remove("a");
+
+         Assert.Equal(Bytes("bbbbb"), cache.Get("b"));
+         Assert.Equal(Bytes("ccccc"), cache.Get("c"));
       }
 
       [Fact]
