@@ -86,7 +86,7 @@ namespace Brilavo.AlmeZo
             else
                throw new ArgumentOutOfRangeException("CacheFileSize",
                   value, String.Format("Cache file size must be at least {0} {1} ({2} Bytes).",
-                  CacheConstants.MinimumCacheFileSize/CacheConstants.MBt,
+                  CacheConstants.MinimumCacheFileSize/CacheConstants.MB,
                   "MB", CacheConstants.MinimumCacheFileSize)
                   );
          }
@@ -265,7 +265,7 @@ namespace Brilavo.AlmeZo
          DateTime expires, CompressionMethod compression)
       {
          if (key == null)
-            throw new ArgumentException(CacheConstants.CacheAddAddArgumentExceptionKeyIsNull, "key");
+            throw new ArgumentException(CacheConstants.CacheAddArgumentExceptionKeyIsNull, "key");
          if (expires < DateTime.Now)
             return;
 

@@ -14,10 +14,10 @@ namespace Brilavo.AlmeZo
       #region ClassMembers
     
       internal static readonly int Byte = 1;
-      internal static readonly int KBt = CacheConstants.Byte * 1024;
-      internal static readonly int MBt = CacheConstants.KBt * 1024;
-      internal static readonly int CacheFileSizeDefault = CacheConstants.MBt * 5;
-      internal static readonly int MinimumCacheFileSize = CacheConstants.MBt;
+      internal static readonly int KB = CacheConstants.Byte * 1024;
+      internal static readonly int MB = CacheConstants.KB * 1024;
+      internal static readonly int CacheFileSizeDefault = CacheConstants.MB * 5;
+      internal static readonly int MinimumCacheFileSize = CacheConstants.MB;
       internal static readonly string CacheFileFileNamePattern = "{0}.dat";
       internal const string CacheFileXmlLocalName = "cachefile";
       internal static readonly string LibraryVersionXmlLocalName = String.Intern("libversion");
@@ -31,7 +31,7 @@ namespace Brilavo.AlmeZo
       internal const string EntryFileXmlLocalName = "file";
       internal const string EntryPositionXmlLocalName = "pos";
       internal const string EntryCompressionXmlLocalName = "compression";
-      internal static readonly string CacheAddAddArgumentExceptionKeyIsNull = "The key must not be null";
+      internal static readonly string CacheAddArgumentExceptionKeyIsNull = "The key must not be null";
       internal static readonly string CacheFileConstructNotFoundExceptionMessage = "Cache file does not exist.";
 
       #endregion
