@@ -308,7 +308,7 @@ namespace Brilavo.AlmeZo
          AllocateSpace(entry);
 
          FileStream cacheStream = entry.CacheFile.Stream;
-         cacheStream.Seek((long)entry.CacheFilePosition, SeekOrigin.Begin);
+         cacheStream.Seek(entry.CacheFilePosition, SeekOrigin.Begin);
          cacheStream.Write(outputData, outputOffset, outputLength);
          entry.CacheFile.Flush();
 

@@ -116,7 +116,7 @@ namespace Brilavo.AlmeZo
          FileStream cacheStream = m_cacheFile.Stream;
          byte[] outputData = new byte[m_length];
 
-         cacheStream.Seek((long)m_cfPosition, SeekOrigin.Begin);
+         cacheStream.Seek(m_cfPosition, SeekOrigin.Begin);
          cacheStream.Read(outputData, 0, outputData.Length);
 
          if (m_compression == CompressionMethod.BZip2)

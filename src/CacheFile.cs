@@ -118,10 +118,8 @@ namespace Brilavo.AlmeZo
                m_fileStream.Flush();
       }
 
-      internal void AddRegion(FileRegion reg)
+      internal void AddRegion(FileRegion region)
       {
-         FileRegion region = reg;
-
          // An empty item still takes a byte, so that its region lies apart from the others.
          if (region.Length == 0)
             region.Length = 1;
@@ -204,7 +202,7 @@ namespace Brilavo.AlmeZo
          }
 
 
-         if (reg.Free)
+         if (region.Free)
          {
             bool used = false;
 
@@ -262,9 +260,9 @@ namespace Brilavo.AlmeZo
          FileStream str = this.Stream;
          byte[] data = new byte[length];
 
-         str.Seek((long)oldpos, SeekOrigin.Begin);
+         str.Seek(oldpos, SeekOrigin.Begin);
          str.Read(data, 0, length);
-         str.Seek((long)newpos, SeekOrigin.Begin);
+         str.Seek(newpos, SeekOrigin.Begin);
          str.Write(data, 0, length);
       }
 
